@@ -64,7 +64,7 @@ namespace QueryServer
                 return;
             }
 
-            if (Environment.UserInteractive)
+            if (Environment.UserInteractive || opts.IsInteractive)
             {
                 if (opts.IsInteractive)
                 {
@@ -121,6 +121,7 @@ namespace QueryServer
         public xQueryServer(String[] args_, CommandLineOptions opts_, Boolean fService_)
         {
             m_opts = opts_;
+            InitializeComponent();
 
             if (fService_)
             {
