@@ -162,8 +162,14 @@ namespace QueryServer.Tests
 
         public Object Query(kvQueryType type_, String query_, params String[] params_)
         {
+            return Query(ServerProcess.Request(type_, query_, params_));
+        }
+
+        /// <summary>Sends the request and answers its result, which must come without an error.</summary>
+        public Object Query(xwmQueryServerRequest req_)
+        {
             Object result;
-            xwmQueryServerResponse resp = ServerProcess.Send(Client, ServerProcess.Request(type_, query_, params_), out result);
+            xwmQueryServerResponse resp = ServerProcess.Send(Client, req_, out result);
             Assert.True(resp.ErrorCode == kvErrorCode.NOERROR, resp.ErrorCode + ": " + result);
             return result;
         }
