@@ -1,4 +1,6 @@
 using System;
+using System.Net.Sockets;
+using xEngine.Connector.ServerSocket;
 using Xunit;
 
 namespace QueryServer.Tests
@@ -28,6 +30,19 @@ namespace QueryServer.Tests
                 Assert.True(server.WaitForExit(30000, out code), server.Output);
                 Assert.Equal(1, code);
                 Assert.Contains("Error Reading DataBase", server.Output);
+            }
+        }
+
+        [Fact]
+        public void InteractiveStartAnswersClientsWhileItsWindowIsOpen()
+        {
+            String settings = ServerProcess.SettingsWith("10011", "3306");
+            using (var server = new ServerProcess("mono", ServerProcess.Exe + " --interactive --xmlpath " + settings, settings))
+            using (TcpClient client = server.Connect())
+            {
+                Object result;
+                ServerProcess.Send(client, ServerProcess.Request(kvQueryType.SCALARSTRING_QUERY, "SELECT 'shown'"), out result);
+                Assert.Equal("shown", result);
             }
         }
     }
