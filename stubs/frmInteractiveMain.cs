@@ -21,12 +21,13 @@ namespace xEngine.Framework.UI
             m_logText.WordWrap = false;
             m_logText.Dock = DockStyle.Fill;
             Controls.Add(m_logText);
+            CreateHandle(); // on the thread that runs the window, so that other threads marshal onto it
         }
 
-        /// <summary>Appends a logged line, on the UI thread once the window exists.</summary>
+        /// <summary>Appends a logged line, on the UI thread.</summary>
         public void OnMessageLogged(LL level_, String message_)
         {
-            if (IsHandleCreated && InvokeRequired)
+            if (InvokeRequired)
                 BeginInvoke(new Action(() => m_logText.AppendText(message_ + Environment.NewLine)));
             else
                 m_logText.AppendText(message_ + Environment.NewLine);
