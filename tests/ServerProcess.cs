@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Xml.Linq;
 using xEngine.Connector.ServerSocket;
 using xEngine.Framework;
@@ -19,14 +20,20 @@ namespace QueryServer.Tests
         public static readonly String Settings = Path.Combine(Root, "src", "xQueryServer.xml");
 
         private readonly Process m_process;
+        private readonly StringBuilder m_output = new StringBuilder();
+
         public Int32 Port { get; private set; }
-        public String Output { get { return m_output.ToString(); } }
-        private readonly System.Text.StringBuilder m_output = new System.Text.StringBuilder();
+
+        /// <summary>What the server wrote to stdout and stderr so far.</summary>
+        public String Output
+        {
+            get { lock (m_output) return m_output.ToString(); }
+        }
 
         public ServerProcess(String file_, String args_, String xmlPath_)
         {
             Port = Int32.Parse(XElement.Load(xmlPath_).Element("qs").Element("qsport").Value);
-            m_process = Start(file_, args_);
+            m_process = start(file_, args_);
         }
 
         /// <summary>The service start of the README, with its own lock file.</summary>
@@ -47,7 +54,7 @@ namespace QueryServer.Tests
             return path;
         }
 
-        public Process Start(String file_, String args_)
+        private Process start(String file_, String args_)
         {
             var psi = new ProcessStartInfo(file_, args_)
             {
