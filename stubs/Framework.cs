@@ -74,11 +74,15 @@ namespace xEngine.Framework
         private static readonly Object s_sync = new Object();
         private readonly IProvideLoggerContext m_context;
         private readonly MessageLoggedHandler m_callback;
+        private readonly String m_logFile;
 
         public Logger(IProvideLoggerContext context_, MessageLoggedHandler callback_ = null)
         {
             m_context = context_;
             m_callback = callback_;
+            String dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), context_.LogDirectory);
+            Directory.CreateDirectory(dir);
+            m_logFile = Path.Combine(dir, context_.CallerName + ".log");
         }
 
         public void Error(String message_) { write(LL.Error, message_); }
@@ -95,9 +99,7 @@ namespace xEngine.Framework
             lock (s_sync)
             {
                 Console.WriteLine(line);
-                String dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), m_context.LogDirectory);
-                Directory.CreateDirectory(dir);
-                using (var fs = new FileStream(Path.Combine(dir, m_context.CallerName + ".log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (var fs = new FileStream(m_logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 using (var sw = new StreamWriter(fs))
                 {
                     sw.WriteLine(line);
