@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Xml.Linq;
 using xEngine.Connector.ServerSocket;
-using xEngine.Framework;
 using Xunit;
 
 namespace QueryServer.Tests
@@ -109,8 +108,7 @@ namespace QueryServer.Tests
                 RefMessageUid = Guid.NewGuid(),
                 QueryType = type_,
                 DbName = "xlab",
-                QueryString = query_,
-                Params = new xParamDictionary()
+                QueryString = query_
             };
             for (Int32 i = 0; i + 1 < params_.Length; i += 2)
                 req.Params.Add(params_[i], params_[i + 1]);
