@@ -501,6 +501,9 @@ namespace QueryServer
 
                         try
                         {
+                            String root = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), COMPANYNAME, "lfs", "atts")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                            if (!Path.GetFullPath(fpath).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                                throw new Exception("Attachment path is outside " + root);
                             Directory.CreateDirectory(fDir);
 
                             m_log.Debug1("Saving Attachment for " + xwm_.QueryString + " to " + fDir);

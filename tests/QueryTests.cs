@@ -116,7 +116,12 @@ namespace QueryServer.Tests
 
             Assert.Equal(content, (Byte[])m_service.Query(kvQueryType.PULLATTACHMENT_QUERY, name));
 
+            String outside = Path.Combine(Path.GetTempPath(), name);
+            push.QueryString = outside;
             Object result;
+            Assert.Equal(kvErrorCode.QUERY_SERVER_EXCEPTION, ServerProcess.Send(m_service.Client, push, out result).ErrorCode);
+            Assert.False(File.Exists(outside));
+
             xwmQueryServerResponse missing = ServerProcess.Send(m_service.Client,
                 ServerProcess.Request(kvQueryType.PULLATTACHMENT_QUERY, "no-such-" + name), out result);
             Assert.Equal(kvErrorCode.FILE_NOT_FOUND, missing.ErrorCode);
