@@ -30,9 +30,12 @@ namespace QueryServer
 
         }
 
-        private void SetConnectionDb(xParamDictionary param_)
+        // this request's connection string: requests of other clients run at the same time
+        private string m_connection;
+
+        private void SetConnectionDb(string database_)
         {
-            sConnection = "server=" + param_.ParamString("url", "localhost") + ";database=" + param_.ParamString("database", "xlab") + ";port=" + param_.ParamString("port", "3306") + ";user=" + param_.ParamString("user", "xLab") + ";password=" + param_.ParamString("password", "");
+            m_connection = new MySqlConnectionStringBuilder(sConnection) { Database = string.IsNullOrEmpty(database_) ? "xlab" : database_ }.ConnectionString;
         }
 
         public bool IsConnected()
@@ -60,11 +63,10 @@ namespace QueryServer
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 //execute command
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     connection.Open();
 
@@ -93,11 +95,10 @@ namespace QueryServer
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 //execute command
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     connection.Open();
 
@@ -125,13 +126,12 @@ namespace QueryServer
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 //insert command
                 long result = 0;
                 long lastId = -1;
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     connection.Open();
 
@@ -172,11 +172,10 @@ namespace QueryServer
                 full = full.Replace('\\', '/');
 
                 // Set DB in the connection string
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 // Use a single connection through the adapter
-                using (var da = new MySqlDataAdapter(null, sConnection)) // let us attach our own command
+                using (var da = new MySqlDataAdapter(null, m_connection)) // let us attach our own command
                 {
                     da.SelectCommand.CommandText = @"
 Select
@@ -213,11 +212,10 @@ Select
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 //execute command
-                using (MySqlDataAdapter adapter = new MySqlDataAdapter(null, sConnection)) // let us attach our own command
+                using (MySqlDataAdapter adapter = new MySqlDataAdapter(null, m_connection)) // let us attach our own command
                 {
                     adapter.SelectCommand.CommandText = xwm.QueryString;
 
@@ -241,12 +239,11 @@ Select
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 string qry_ = SetParams(xwm.QueryString, params_);
                 MySqlCommand command = new MySqlCommand();
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     connection.Open();
                     command.Connection = connection;
@@ -287,10 +284,9 @@ Select
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     using (MySqlCommand command = new MySqlCommand("ReleaseRecord", connection))
                     {
@@ -341,11 +337,10 @@ Select
             try
             {
                 //try to update connection 
-                ConnectionParam["database"] = xwm.DbName;
-                SetConnectionDb(ConnectionParam);
+                SetConnectionDb(xwm.DbName);
 
                 //execute command
-                using (MySqlConnection connection = new MySqlConnection(sConnection))
+                using (MySqlConnection connection = new MySqlConnection(m_connection))
                 {
                     connection.Open();
 

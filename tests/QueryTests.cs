@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 using xEngine.Connector.ServerSocket;
 using Xunit;
@@ -15,6 +16,30 @@ namespace QueryServer.Tests
         public QueryTests(ServiceFixture service_)
         {
             m_service = service_;
+        }
+
+        /// <summary>Sends count_ requests of each at once, the second's on a connection of its own, and checks each answer.</summary>
+        private void atOnce(Int32 count_, Func<xwmQueryServerRequest> first_, Func<xwmQueryServerRequest> second_, Action<xwmQueryServerRequest, Object> check_)
+        {
+            using (var other = new TcpClient("127.0.0.1", m_service.Server.Port))
+            {
+                Action<TcpClient, Func<xwmQueryServerRequest>> send = (client_, request_) =>
+                {
+                    for (Int32 i = 0; i < count_; i++)
+                    {
+                        Object result;
+                        xwmQueryServerRequest req = request_();
+                        Assert.Equal(kvErrorCode.NOERROR, ServerProcess.Send(client_, req, out result).ErrorCode);
+                        check_(req, result);
+                    }
+                };
+                Exception failed = null;
+                var thread = new Thread(() => { try { send(other, second_); } catch (Exception ex) { failed = ex; } });
+                thread.Start();
+                send(m_service.Client, first_);
+                thread.Join();
+                Assert.Null(failed);
+            }
         }
 
         [Fact]
@@ -62,6 +87,14 @@ namespace QueryServer.Tests
             Assert.Equal(-1, m_service.Query(kvQueryType.SCALARINT_QUERY, "SELECT Id FROM t_scalar WHERE Id = 99"));
             Assert.Equal("seven", m_service.Query(kvQueryType.SCALARSTRING_QUERY, "SELECT Name FROM t_scalar WHERE Id = @id", "@id", "7"));
             Assert.Equal(String.Empty, m_service.Query(kvQueryType.SCALARSTRING_QUERY, "SELECT Name FROM t_scalar WHERE Id = 99"));
+
+            Func<String, Func<xwmQueryServerRequest>> onDb = db_ => () =>
+            {
+                xwmQueryServerRequest req = ServerProcess.Request(kvQueryType.SCALARSTRING_QUERY, "SELECT DATABASE()");
+                req.DbName = db_;
+                return req;
+            };
+            atOnce(1000, onDb("xlab"), onDb("information_schema"), (req_, result_) => Assert.Equal(req_.DbName, result_));
         }
 
         [Fact]
