@@ -308,6 +308,9 @@ Select
             }
         }
 
+        // the script file that RunScript writes and runs, one request at a time
+        private static readonly object s_scriptLock = new object();
+
         public void RunScript(xwmQueryServerRequest xwm, xGenericParamDictionary params_)
         {
             try
@@ -320,10 +323,13 @@ Select
                 Directory.CreateDirectory(appDataDir);
                 var script = Path.Combine(appDataDir, "script.txt");
 
-                Console.WriteLine("Writing File: " + script);
-                File.WriteAllText(script, xwm.QueryString);
-                if (!bu.RunScriptDbSync(xwm.DbName, script))
-                    throw new Exception(script + " Failed");
+                lock (s_scriptLock)
+                {
+                    Console.WriteLine("Writing File: " + script);
+                    File.WriteAllText(script, xwm.QueryString);
+                    if (!bu.RunScriptDbSync(xwm.DbName, script))
+                        throw new Exception(script + " Failed");
+                }
             }
             catch (Exception ex)
             {

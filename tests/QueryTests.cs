@@ -166,6 +166,10 @@ namespace QueryServer.Tests
             m_service.Query(kvQueryType.EXECUTE_SCRIPT,
                 "DROP TABLE IF EXISTS t_script;\nCREATE TABLE t_script (Id INT);\nINSERT INTO t_script VALUES (1);\nINSERT INTO t_script VALUES (2);\n");
             Assert.Equal(3, m_service.Query(kvQueryType.SCALARINT_QUERY, "SELECT SUM(Id) FROM t_script"));
+
+            atOnce(30, () => ServerProcess.Request(kvQueryType.EXECUTE_SCRIPT, "INSERT INTO t_script VALUES (10);"),
+                () => ServerProcess.Request(kvQueryType.EXECUTE_SCRIPT, "INSERT INTO t_script VALUES (1000);"), (req_, result_) => { });
+            Assert.Equal(30303, m_service.Query(kvQueryType.SCALARINT_QUERY, "SELECT SUM(Id) FROM t_script"));
         }
 
         [Fact]
