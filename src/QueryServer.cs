@@ -395,6 +395,12 @@ Select
             {
                 case int _:
                     return ((int)itm).ToString();
+                case long _:
+                case decimal _:
+                case double _:
+                    return Convert.ToString(itm, System.Globalization.CultureInfo.InvariantCulture);
+                case bool _:
+                    return (bool)itm ? "1" : "0";
                 case DateTime _:
                     return "'" + ((DateTime)itm).ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 case string strType:
