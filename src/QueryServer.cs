@@ -380,7 +380,7 @@ Select
 
         public string SetParams(string query, xGenericParamDictionary params_)
         {
-            foreach (KeyValuePair<string, object> itm_ in params_)
+            foreach (KeyValuePair<string, object> itm_ in params_.OrderByDescending(p => p.Key.Length)) // a longer name first: "@id" is a part of "@idx"
             {
                 if (itm_.Key.StartsWith("@") && !itm_.Key.Contains("_null") && query.Contains(itm_.Key)) // replace a parameter but not if its name contains "_null"
                     query = query.Replace(itm_.Key, GetParmValue(itm_.Value));

@@ -266,6 +266,7 @@ namespace QueryServer
                 catch (Exception ex)
                 {
                     m_log.Error("Error opening Server Socket on port " + m_qsparms.ParamString("qsport", "10010") + "\n" + ex.Message);
+                    Environment.Exit(1);
                     return;
                 }
                 m_log.Info("Listening on LocalHost Port: " + m_qsparms.ParamString("qsport", "10010"));
@@ -421,8 +422,8 @@ namespace QueryServer
                 foreach (KeyValuePair<String, String> itm in xwm_.Params)
                 {
                     m_log.Error("Param: " + itm.Key + ", Value: " + itm.Value);
-                    return false;
                 }
+                return false;
             }
 
             var bFormat = new BinaryFormatter();
