@@ -267,7 +267,6 @@ namespace QueryServer
                 {
                     m_log.Error("Error opening Server Socket on port " + m_qsparms.ParamString("qsport", "10010") + "\n" + ex.Message);
                     Environment.Exit(1);
-                    return;
                 }
                 m_log.Info("Listening on LocalHost Port: " + m_qsparms.ParamString("qsport", "10010"));
 
