@@ -45,7 +45,6 @@ namespace QueryServer
 
                 using (MySqlConnection connection = new MySqlConnection(sConnection))
                 {
-                    MySqlCommand query = connection.CreateCommand();
                     connection.Open();
                 }
                 return true;
@@ -80,7 +79,7 @@ namespace QueryServer
                     if (obj_ != null && obj_ != DBNull.Value)
                         return Convert.ToInt32(obj_);
                     else
-                        return -1; ;
+                        return -1;
                 }
             }
             catch (Exception ex)
@@ -196,8 +195,7 @@ Select
                         return null;
                     }
 
-                    byte[] buffer = (byte[])dt.Rows[0][0];
-                    return buffer;
+                    return (byte[])dt.Rows[0][0];
                 }
             }
             catch (Exception ex)
@@ -267,7 +265,7 @@ Select
                     };
                     DataRow rw_ = returnTable.NewRow();
                     rw_["LockIdx"] = lockIdx;
-                    rw_["lockedBy"] = lockedBy;
+                    rw_["LockedBy"] = lockedBy;
                     returnTable.Rows.Add(rw_);
                     return returnTable;
                 }
@@ -393,18 +391,18 @@ Select
             if (itm == null) return "null";
             switch (itm)
             {
-                case int _:
-                    return ((int)itm).ToString();
+                case int intType:
+                    return intType.ToString();
                 case long _:
                 case decimal _:
                 case double _:
                     return Convert.ToString(itm, System.Globalization.CultureInfo.InvariantCulture);
-                case bool _:
-                    return (bool)itm ? "1" : "0";
-                case DateTime _:
-                    return "'" + ((DateTime)itm).ToString("yyyy-MM-dd HH:mm:ss") + "'";
+                case bool boolType:
+                    return boolType ? "1" : "0";
+                case DateTime dateType:
+                    return "'" + dateType.ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 case string strType:
-                    return string.IsNullOrEmpty((string)itm) ? "NULL" : "'" + strType.Replace("\\", "\\\\").Replace("'", "''") + "'";
+                    return string.IsNullOrEmpty(strType) ? "NULL" : "'" + strType.Replace("\\", "\\\\").Replace("'", "''") + "'";
                 default:
                     return "NULL";
             }
