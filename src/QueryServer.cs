@@ -417,18 +417,18 @@ Select
     public class UniformFileNameHash
     {
         /// <summary>
-        /// Returns a stable “first‑byte / second‑byte” path for any original key.
-        /// Uses the same 32‑bit seed and multiplier as .NET’s internal hashing logic,
+        /// Returns a stable "first-byte / second-byte" path for any original key.
+        /// Uses the same 32-bit seed and multiplier as .NET's internal hashing logic,
         /// but avoids randomization entirely.
         /// </summary>
         public static string StablePathFrom(string baseDir, string name)
         {
             // Each of these masks+shifts pulls out one byte:
             int hash = GetDeterministicHashCode(name);
-            byte firstByte = (byte)((hash >> 8) & 0xFF);  //  bits 8–15
-            byte secondByte = (byte)((hash >> 24) & 0xFF);  //  bits 24–31
+            byte firstByte = (byte)((hash >> 8) & 0xFF);  //  bits 8-15
+            byte secondByte = (byte)((hash >> 24) & 0xFF);  //  bits 24-31
 
-            // then format as two‑hex‑digit folders:
+            // then format as two-hex-digit folders:
             string f1 = firstByte.ToString("x2");
             string f2 = secondByte.ToString("x2");
 
