@@ -139,7 +139,7 @@ namespace QueryServer
             }
         }
 
-        private xParamDictionary paramDic_ = new xParamDictionary
+        private xParamDictionary m_socketParams = new xParamDictionary
         {
             { "port_number", "10010" },
             { "connection_limit", "-1" }
@@ -257,11 +257,11 @@ namespace QueryServer
             try
             {
                 m_log.Info("Opening QueryServer Server Socket");
-                paramDic_["port_number"] = m_qsparms.ParamString("qsport", "10010");
+                m_socketParams["port_number"] = m_qsparms.ParamString("qsport", "10010");
                 try
                 {
                     m_connector = new xEngine.Connector.ServerSocket.ServerSocket(this, m_log);
-                    m_connector.BindAndListen(new ServerSocketParams(paramDic_));
+                    m_connector.BindAndListen(new ServerSocketParams(m_socketParams));
                 }
                 catch (Exception ex)
                 {
@@ -271,13 +271,12 @@ namespace QueryServer
                 m_log.Info("Listening on LocalHost Port: " + m_qsparms.ParamString("qsport", "10010"));
 
                 m_log.Info("Checking access to Database");
-                String tmpParams = String.Empty;
 
                 SqlProxy.Init(m_qsparms);
                 var sp = new SqlProxy();
                 if (!sp.IsConnected())
                 {
-                    m_log.Error("Exception: Error Reading DataBase: " + tmpParams);
+                    m_log.Error("Exception: Error Reading DataBase: ");
                     Environment.Exit(1);
                 }
                 m_log.Info("Database access successful");
